@@ -4,28 +4,22 @@ using StarryGoldenApples;
 using Verse;
 
 string root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
-Console.WriteLine($"Apple def before loading: {SgaThingDefs.Apple?.defName ?? "null"}");
 Console.WriteLine("Loaded: " + string.Join(", ", ModLoader.LoadMods(Path.Combine(root, "stubs", "Core"), root)));
-foreach (string defName in new[] { "SGA_Apple", "SGA_BadApple", "MealSimple", "Plant_Potato" })
-{
-    ThingWithComps made = Make(defName, 1);
-    Console.WriteLine($"{defName}: {made.GetType().Name} {string.Join(" ", made.comps.Select(comp => comp.GetType().Name))}");
-}
 
 // Rot into thing: rotting stacks on the map and in an inventory, a fresh stack.
-Map forest = new Map { Biome = new BiomeDef { defName = "TemperateForest" } };
+Map ground = new Map();
 Pawn pawn = new Pawn { RaceProps = { Humanlike = true } };
 ThingWithComps held = Make("SGA_Apple", 40);
 pawn.inventory.innerContainer.TryAdd(held, 40);
-foreach (ThingWithComps rotting in new[] { held, Make("SGA_Apple", 75, forest) })
+foreach (ThingWithComps rotting in new[] { held, Make("SGA_Apple", 75, ground) })
 {
     rotting.GetComp<CompRottable>().Stage = RotStage.Rotting;
 }
 
-Make("SGA_Apple", 5, forest);
-forest.TickRare();
+Make("SGA_Apple", 5, ground);
+ground.TickRare();
 held.TickRare();
-Console.WriteLine($"Rotting 75 and fresh 5 on the map -> {Stacks(forest.listerThings.AllThings)}");
+Console.WriteLine($"Rotting 75 and fresh 5 on the map -> {Stacks(ground.listerThings.AllThings)}");
 Console.WriteLine($"Rotting 40 in an inventory -> {Stacks(pawn.inventory.innerContainer)}");
 
 // Poisoning: a bad apple twice, meals with and without bad apples, an animal.
@@ -35,7 +29,7 @@ Pawn diner = new Pawn { RaceProps = { Humanlike = true } };
 foreach ((Pawn eater, ThingWithComps food) in new[] { (pawn, Make("SGA_BadApple", 1)), (pawn, Make("SGA_BadApple", 1)), (diner, Make("MealSimple", 1)), (diner, meal), (new Pawn(), Make("SGA_BadApple", 1)) })
 {
     food.Ingested(eater);
-    Console.WriteLine($"{(eater.RaceProps.Humanlike ? "Human" : "Animal")} ate {food.def.defName}, has: {string.Join(", ", eater.health.hediffSet.hediffs.Select(def => def.defName))}");
+    Console.WriteLine($"{(eater.RaceProps.Humanlike ? "Human" : "Animal")} ate {food.def.defName}, hediffs: {eater.health.hediffSet.hediffs.Count}");
 }
 
 // Apple drop: 1000 plants cut, with a seeded Rand.
@@ -48,22 +42,19 @@ for (int i = 0; i < 1000; i++)
 
 Console.WriteLine($"1000 plants cut -> {Stacks(field.listerThings.AllThings)}");
 
-// Starry transform beside a grav engine in orbit and in a forest, and a save and load.
-foreach (string biome in new[] { "Orbit", "TemperateForest" })
+// Starry transform beside a grav engine in orbit, and a save and load.
+Map orbit = new Map { Biome = new BiomeDef { defName = "Orbit" } };
+Make("GravEngine", 1, orbit);
+ThingWithComps apples = Make("SGA_Apple", 50, orbit);
+for (int i = 0; i < 100; i++)
 {
-    Map map = new Map { Biome = new BiomeDef { defName = biome } };
-    Make("GravEngine", 1, map);
-    ThingWithComps apples = Make("SGA_Apple", 50, map);
-    for (int i = 0; i < 100; i++)
-    {
-        map.TickRare();
-    }
-
-    Scribe.Run(apples, LoadSaveMode.Saving);
-    object saved = Scribe.values["ticksToStarryCheck"];
-    Scribe.Run(Make("SGA_Apple", 1), LoadSaveMode.LoadingVars, LoadSaveMode.PostLoadInit, LoadSaveMode.Saving);
-    Console.WriteLine($"{biome}, 100 rare ticks -> {Stacks(map.listerThings.AllThings)}; countdown saved {saved}, loaded {Scribe.values["ticksToStarryCheck"]}");
+    orbit.TickRare();
 }
+
+Scribe.Run(apples, LoadSaveMode.Saving);
+object saved = Scribe.values["ticksToStarryCheck"];
+Scribe.Run(Make("SGA_Apple", 1), LoadSaveMode.LoadingVars, LoadSaveMode.PostLoadInit, LoadSaveMode.Saving);
+Console.WriteLine($"Orbit, 100 rare ticks -> {Stacks(orbit.listerThings.AllThings)}; countdown saved {saved}, loaded {Scribe.values["ticksToStarryCheck"]}");
 
 static ThingWithComps Make(string defName, int count, Map map = null)
 {

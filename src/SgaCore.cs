@@ -92,16 +92,18 @@ namespace StarryGoldenApples
 
             // An unspawned stack counts only if its holder exposes a container. The stack is
             // removed from that container, then destroyed, and the replacements go into the same
-            // container. With no container, the stack stays as it is.
+            // container; what it can't take is placed beside the spawned holder. With no
+            // container, the stack stays as it is.
             ThingOwner owner = parent.ParentHolder?.GetDirectlyHeldThings();
             if (owner == null)
             {
                 return;
             }
 
+            Thing holder = parent.SpawnedParentOrMe;
             owner.Remove(parent);
             parent.Destroy(DestroyMode.Vanish);
-            AddThingStacksToOwner(targetDef, count, owner);
+            AddThingStacksToOwner(targetDef, count, owner, holder);
         }
 
         private static void PlaceThingStacks(ThingDef targetDef, int count, IntVec3 position, Map map)
@@ -119,7 +121,7 @@ namespace StarryGoldenApples
             }
         }
 
-        private static void AddThingStacksToOwner(ThingDef targetDef, int count, ThingOwner owner)
+        private static void AddThingStacksToOwner(ThingDef targetDef, int count, ThingOwner owner, Thing holder)
         {
             int remaining = count;
             int stackLimit = targetDef.stackLimit > 0 ? targetDef.stackLimit : remaining;
@@ -128,7 +130,10 @@ namespace StarryGoldenApples
                 Thing thing = ThingMaker.MakeThing(targetDef);
                 thing.stackCount = remaining > stackLimit ? stackLimit : remaining;
                 remaining -= thing.stackCount;
-                owner.TryAdd(thing, thing.stackCount);
+                if (owner.TryAdd(thing, thing.stackCount) < thing.stackCount && holder != null)
+                {
+                    GenPlace.TryPlaceThing(thing, holder.Position, holder.Map, ThingPlaceMode.Near);
+                }
             }
         }
     }

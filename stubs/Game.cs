@@ -84,12 +84,18 @@ namespace Verse
     public class ThingOwner : List<Thing>
     {
         public IThingHolder owner;
+        public int maxStacks = int.MaxValue;
 
-        public bool TryAdd(Thing thing, int count)
+        public int TryAdd(Thing thing, int count)
         {
+            if (Count >= maxStacks)
+            {
+                return 0;
+            }
+
             thing.ParentHolder = owner;
             Add(thing);
-            return true;
+            return count;
         }
     }
 
@@ -103,6 +109,8 @@ namespace Verse
         public IThingHolder ParentHolder;
 
         public bool Spawned => Map != null;
+
+        public Thing SpawnedParentOrMe => Spawned ? this : (ParentHolder as Pawn_InventoryTracker)?.pawn;
 
         public virtual void SpawnSetup(Map map, bool respawningAfterLoad)
         {
@@ -149,6 +157,8 @@ namespace Verse
         public RaceProperties RaceProps = new RaceProperties();
         public Pawn_HealthTracker health = new Pawn_HealthTracker();
         public Pawn_InventoryTracker inventory = new Pawn_InventoryTracker();
+
+        public Pawn() => inventory.pawn = this;
     }
 
     public class RaceProperties
@@ -170,6 +180,7 @@ namespace Verse
 
     public class Pawn_InventoryTracker : IThingHolder
     {
+        public Pawn pawn;
         public ThingOwner innerContainer;
 
         public Pawn_InventoryTracker()
@@ -305,7 +316,6 @@ namespace Verse
                 doc.DocumentElement.AppendChild(doc.ImportNode(node, true));
             }
 
-            // An add appends the value; a replace puts it in the target's place.
             foreach (XmlElement operation in Files(folders, "Patches", "*.xml").SelectMany(file => Read(file).SelectNodes("Operation").Cast<XmlElement>()))
             {
                 foreach (XmlNode target in doc.SelectNodes(operation["xpath"].InnerText).Cast<XmlNode>().ToList())

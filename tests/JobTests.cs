@@ -35,16 +35,18 @@ public class JobTests
         ThingWithComps unheld = Rotting(Make("SGA_Apple", 7));
         ThingWithComps held = Rotting(Make("SGA_Apple", 40));
         Pawn carrier = new Pawn();
+        carrier.inventory.innerContainer.maxStacks = 1;
+        GenPlace.TryPlaceThing(carrier, onMap.Position, map, ThingPlaceMode.Near);
         carrier.inventory.innerContainer.TryAdd(held, 40);
 
         map.TickRare();
         unheld.TickRare();
         held.TickRare();
 
-        Assert.Equal(new[] { 30, 30, 15 }, Counts(map.listerThings.AllThings, SgaThingDefs.BadApple));
+        Assert.Equal(new[] { 30, 30, 15, 10 }, Counts(map.listerThings.AllThings, SgaThingDefs.BadApple));
         Assert.All(map.listerThings.ThingsOfDef(SgaThingDefs.BadApple), thing => Assert.Equal(onMap.Position, thing.Position));
         Assert.Equal(new[] { 5, 6 }, Counts(map.listerThings.AllThings, SgaThingDefs.Apple));
-        Assert.Equal(new[] { 30, 10 }, Counts(carrier.inventory.innerContainer, SgaThingDefs.BadApple));
+        Assert.Equal(new[] { 30 }, Counts(carrier.inventory.innerContainer, SgaThingDefs.BadApple));
         Assert.False(unheld.Destroyed);
     }
 
