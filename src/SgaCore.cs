@@ -202,11 +202,11 @@ namespace StarryGoldenApples
             IntVec3 position = Position;
             // Only cutting on a map counts as a harvest here. Map and position are read before the
             // base call, which may remove the plant.
-            bool destroyed = plantDestructionMode == PlantDestructionMode.Cut && map != null;
+            bool harvested = plantDestructionMode == PlantDestructionMode.Cut && map != null;
             base.PlantCollected(by, plantDestructionMode);
 
             // A chance of 0.005 means about one apple per 200 qualifying harvests.
-            if (!destroyed || !Rand.Chance(AppleDropChance))
+            if (!harvested || !Rand.Chance(AppleDropChance))
             {
                 return;
             }
